@@ -65,6 +65,84 @@ public static class DatasetLoader
     public static string Hash(string path)
         => System.Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(path).ToUpperInvariant()))).Substring(0, 24);
 
+    /// <summary>
+    /// Reads every *.xml below root: Definitions/ and Hardware/ hold classes and hardware, any other
+    /// first folder is a system, files in root itself belong to system "". The parsed result is
+    /// cached under UserRoot until a file is added, removed or rewritten.
+    /// </summary>
+    public static IndexData Load(string root, CancellationToken token = default)
+    {
+        root = Path.GetFullPath(root);
+        var files = Directory.GetFiles(root, "*.xml", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(root, f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
+        string Stamp(string relative)
+        {
+            var info = new FileInfo(Path.Combine(root, relative));
+            return $"{relative}|{info.Length}|{info.LastWriteTimeUtc.Ticks}\n";
+        }
+        var signature = System.Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Concat(files.Select(Stamp)))));
+        var cache = Path.Combine(UserRoot, Hash(root) + ".cache");
+        var d = new IndexData { Root = root, Signature = signature };
+        if (File.Exists(cache))
+        {
+            using var r = new BinaryReader(File.OpenRead(cache));
+            if (r.ReadInt32() == d.Version && r.ReadString() == signature)
+            {
+                d = ReadCache(r, root, signature);
+                d.Build(token);
+                return d;
+            }
+        }
+        var systems = new SortedSet<string>(StringComparer.Ordinal);
+        foreach (var relative in files)
+        {
+            token.ThrowIfCancellationRequested();
+            var file = Path.Combine(root, relative);
+            var parts = relative.Split(Path.DirectorySeparatorChar);
+            var folder = parts.Length > 1 ? parts[0] : "";
+            var target = folder.Equals("Definitions", StringComparison.OrdinalIgnoreCase) ? d.Definitions : folder.Equals("Hardware", StringComparison.OrdinalIgnoreCase) ? d.Hardware : d.Items;
+            var sys = target == d.Items ? folder : "";
+            if (sys.Length > 0) systems.Add(sys);
+            void Walk(IEnumerable<XElement> elements, Item? owner, string path)
+            {
+                foreach (var e in elements)
+                {
+                    // Ref elements and elements without a Guid are passed through; what they hold
+                    // hangs on the nearest Guid-bearing ancestor.
+                    if (e.Attribute("Guid") is null || e.Name.LocalName.EndsWith("Ref", StringComparison.Ordinal)) { Walk(e.Elements(), owner, path); continue; }
+                    var id = XmlRead.Attr(e, "Guid");
+                    var item = Convert(e, file, sys, owner?.AppId ?? id, e.Name.LocalName.Contains("Port") ? id : owner?.PortId ?? "", owner?.Id ?? "");
+                    var itemPath = owner is null ? item.Name : path + "." + item.Name;
+                    if (target == d.Hardware) item.Attrs["SearchHardwarePath"] = itemPath;
+                    target.Add(item);
+                    Walk(e.Elements(), item, itemPath);
+                }
+            }
+            try
+            {
+                // Opened as XmlFragment opens it, with line info kept for Item.Line. The file is parsed
+                // whole before Walk, so a broken file adds no items.
+                using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+                Walk([XDocument.Load(reader, LoadOptions.SetLineInfo).Root!], null, "");
+            }
+            catch (Exception ex) when (ex is XmlException or IOException)
+            {
+                d.Failures.Add($"{relative}: {ex.Message}");
+            }
+        }
+        d.Systems = [.. systems];
+        d.HardwareCount = d.Hardware.Count(x => x.ParentId.Length == 0);
+        Directory.CreateDirectory(UserRoot);
+        using (var w = new BinaryWriter(File.Create(cache)))
+        {
+            w.Write(d.Version);
+            w.Write(signature);
+            WriteCache(w, d);
+        }
+        d.Build(token);
+        return d;
+    }
+
     private static Item Convert(XElement e, string file, string sys, string app, string port, string parent)
     {
         // Line stays 0 when the element carries no line info.
