@@ -103,6 +103,6 @@ public class JobTests
     public void GuardExportRefusesFilesInsideTheDataset()
     {
         Assert.Throws<IOException>(() => DatasetLoader.GuardExport(Path.Combine(Sample.Root, "FMS", "out.csv"), Sample.Root));
-        DatasetLoader.GuardExport(Sample.Root.TrimEnd(Path.DirectorySeparatorChar) + "2" + Path.DirectorySeparatorChar + "out.csv", Sample.Root);
+        DatasetLoader.GuardExport(Path.Combine(Sample.Root + "2", "out.csv"), Sample.Root);
     }
 }
