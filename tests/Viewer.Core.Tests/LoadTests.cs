@@ -31,7 +31,7 @@ public class LoadTests
     {
         using var copy = new Sample.Copy();
         var first = DatasetLoader.Load(copy.Root);
-        Assert.True(File.Exists(Path.Combine(DatasetLoader.UserRoot, DatasetLoader.Hash(copy.Root) + ".cache")));
+        Assert.True(File.Exists(copy.Cache));
         // Same length and write time: the signature holds, so the cache answers and the edit is not seen.
         var classes = Path.Combine(copy.Root, "Definitions", "Classes.xml");
         var written = File.GetLastWriteTimeUtc(classes);

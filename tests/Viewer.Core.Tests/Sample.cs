@@ -17,6 +17,8 @@ static class Sample
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
 
+        public string Cache => Path.Combine(DatasetLoader.UserRoot, DatasetLoader.Hash(Root) + ".cache");
+
         public Copy()
         {
             foreach (var file in Directory.GetFiles(Sample.Root, "*", SearchOption.AllDirectories))
@@ -38,7 +40,7 @@ static class Sample
         public void Dispose()
         {
             Directory.Delete(Root, true);
-            File.Delete(Path.Combine(DatasetLoader.UserRoot, DatasetLoader.Hash(Root) + ".cache"));
+            File.Delete(Cache);
         }
     }
 }
