@@ -50,12 +50,12 @@ internal sealed class GuidSearchCatalog
 
     private bool Matches(IndexData data, Item item, string query, bool full)
     {
-        bool Facts(string text) => text.Contains(query, StringComparison.OrdinalIgnoreCase);
+        bool ContainsQuery(string text) => text.Contains(query, StringComparison.OrdinalIgnoreCase);
         // Full matching tests the dotted path; otherwise only the name is tested.
-        if (Facts(full ? item.Path : item.Name) || GuidTerms(item).Any(Facts)) return true;
-        if (data.Classes.TryGetValue(item.A("GuidDef"), out var definition) && GuidTerms(definition).Any(Facts)) return true;
+        if (ContainsQuery(full ? item.Path : item.Name) || GuidTerms(item).Any(ContainsQuery)) return true;
+        if (data.Classes.TryGetValue(item.A("GuidDef"), out var definition) && GuidTerms(definition).Any(ContainsQuery)) return true;
         foreach (var path in new[] { item.A("Hardware"), item.A("Physical") })
-            if (path.Length > 0 && (Facts(path) || (hardwareTerms.TryGetValue(path, out var terms) && terms.Any(Facts)))) return true;
+            if (path.Length > 0 && (ContainsQuery(path) || (hardwareTerms.TryGetValue(path, out var terms) && terms.Any(ContainsQuery)))) return true;
         return false;
     }
 

@@ -48,10 +48,10 @@ public sealed class SignalScopeIndex
                 Add($"physical:{hop.Physical}", link);
                 var dp = index.Get(hop.DpId);
                 if (dp != null) foreach (var ancestor in IndexData.Ancestors(dp)) Add($"item:{ancestor.Id}", link);
-                foreach (var port in roots[(hop.Rdcu, hop.File)])
+                foreach (var root in roots[(hop.Rdcu, hop.File)])
                 {
-                    Add($"item:{port.Id}", link);
-                    foreach (var child in port.Children.Where(p => p.Name == hop.Input)) Add($"item:{child.Id}", link);
+                    Add($"item:{root.Id}", link);
+                    foreach (var child in root.Children.Where(p => p.Name == hop.Input)) Add($"item:{child.Id}", link);
                 }
             }
     }
