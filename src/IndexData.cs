@@ -141,23 +141,22 @@ public sealed partial class IndexData
             }
             if (!matched && source.Length > 0) GatewayInputUnmatched++;
             var hop = new GatewayHop(Get(dp.AppId)?.A("Hardware") ?? "", System.IO.Path.GetFileNameWithoutExtension(dp.File), boundary?.Name ?? "", boundary?.A("Physical") ?? "", port.Name, Ancestors(dp).FirstOrDefault(x => x.Kind == "A664Message")?.A("VLID") ?? "", dp.Id);
-            var next = Get(source);
-            if (next is not null && Get(next.AppId)?.Kind == "RemoteGateway")
+            if (src is not null && Get(src.AppId)?.Kind == "RemoteGateway")
             {
-                var (finalDef, hops, tooDeep) = Path(next, depth + 1, visited);
+                var (finalSource, hops, tooDeep) = Path(src, depth + 1, visited);
                 // The hop is appended after recursion, so the list runs from the farthest upstream
                 // hop to this one.
-                hops.Add(hop); return (finalDef, hops, tooDeep);
+                hops.Add(hop); return (finalSource, hops, tooDeep);
             }
             return (Get(source)?.Kind == "DP" ? source : "", new() { hop }, false);
         }
         // Ordinal file order keeps results repeatable; when gateway DPs share a Gw_Pub_Ref, the
         // later file's path wins.
-        foreach (var rp in Items.Where(x => x.Kind == "DP" && Get(x.AppId)?.Kind == "RemoteGateway" && x.R("Gw_Pub_Ref").Length != 0).OrderBy(x => x.File, StringComparer.Ordinal))
+        foreach (var gatewayDp in Items.Where(x => x.Kind == "DP" && Get(x.AppId)?.Kind == "RemoteGateway" && x.R("Gw_Pub_Ref").Length != 0).OrderBy(x => x.File, StringComparer.Ordinal))
         {
             token.ThrowIfCancellationRequested();
-            var r = Path(rp, 0, new());
-            foreach (var gp in rp.R("Gw_Pub_Ref")) GatewayByRp[gp] = new(gp, r.Item1, r.Item2, r.Item3);
+            var (source, hops, tooDeep) = Path(gatewayDp, 0, new());
+            foreach (var gp in gatewayDp.R("Gw_Pub_Ref")) GatewayByRp[gp] = new(gp, source, hops, tooDeep);
         }
         var dpIds = Dps.Select(x => x.Id).ToHashSet();
         Links = new();
