@@ -251,7 +251,7 @@ public static class DatasetLoader
         string S() => strings[r.ReadInt32()];
         // Initializers run in order, so the eight strings and then Line must follow the order used
         // by WriteCache.
-        Item At(int _, BinaryReader r) => new()
+        Item ReadHeader() => new()
         {
             Id = S(), Kind = S(), Name = S(), System = S(), AppId = S(), PortId = S(), ParentId = S(), File = S(), Line = r.ReadInt32()
         };
@@ -264,7 +264,7 @@ public static class DatasetLoader
             var items = new Item[r.ReadInt32()];
             for (int i = 0; i < items.Length; i++)
             {
-                var item = At(i, r);
+                var item = ReadHeader();
                 for (int n = r.ReadInt32(); n-- > 0;) item.Attrs[S()] = S();
                 for (int n = r.ReadInt32(); n-- > 0;) item.Refs[S()] = Enumerable.Range(0, r.ReadInt32()).Select(_ => S()).ToArray();
                 items[i] = item;
