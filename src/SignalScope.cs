@@ -1,5 +1,3 @@
-using Viewer.Core;
-
 namespace Viewer.Core;
 
 /// Evaluation scope: kind of scope, its id, and an optional second id.

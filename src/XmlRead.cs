@@ -28,7 +28,7 @@ internal static class XmlRead
     /// Only "true" in any casing counts; absent or other values are false.
     /// </summary>
     public static bool BoolAttr(this XElement element, string name)
-        => string.Equals(element.Attr(name), "True", StringComparison.OrdinalIgnoreCase) || string.Equals(element.Attr(name), "true", StringComparison.OrdinalIgnoreCase);
+        => string.Equals(element.Attr(name), "true", StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Matches direct children by local name, ignoring namespaces.
     /// </summary>
